@@ -150,7 +150,7 @@ public sealed class DrawingEditor : MonoBehaviour {
  void Snapshot(){if(undo.Count>=30)undo.Clear();undo.Push((byte[])pixels.Clone());}
  void Changed(){status="Drawing…";Refresh();}
  void Refresh(){DrawingBoard.PaintTexture(preview,pixels);}
- public static void Report(DrawingBoard target,bool accepted,int newRevision){}
+ public static void Report(DrawingBoard target,bool accepted,int newRevision){if(instance==null||instance.board!=target)return;instance.status=accepted?"Your marks are kept automatically.":"Could not sync. Your marks are still here - Retry.";}
  /// <summary>
  /// Request 0 is never passed to the draft.
  /// </summary>
