@@ -24,6 +24,7 @@ namespace UnityEngine
             if (target is GameObject || target is Component) Engine.doomed.Add(target);
             else if (target is object) target.destroyed = true;
         }
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<T>().ToArray();
         public static GameObject Instantiate(GameObject original, Transform parent) => Engine.Copy(original, parent);
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) => Engine.Copy(original, null, position, rotation);
     }
