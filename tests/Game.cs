@@ -1,21 +1,12 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Loader;
-using HarmonyLib;
 using Jotunn.Managers;
-using UnityEngine;
 using UnityEngine.UI;
-using ValheimWhiteboard;
-using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 

@@ -1,12 +1,5 @@
-using System;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using HarmonyLib;
 using Jotunn.Managers;
-using UnityEngine;
-using ValheimWhiteboard;
-using Xunit;
 using static World;
 
 /// <summary>One test a job of ../shared/jobs.md, through the plugin as the launcher starts it.</summary>

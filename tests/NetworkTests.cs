@@ -1,8 +1,3 @@
-using System.Collections.Generic;
-using System.Threading;
-using UnityEngine;
-using ValheimWhiteboard;
-using Xunit;
 using static World;
 
 /// <summary>A host started as the launcher starts it, and clients joined to it over loopback.</summary>
