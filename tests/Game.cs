@@ -51,7 +51,10 @@ sealed class Game : AssemblyLoadContext
 static class World
 {
     public static string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "chalkboard-tests", Guid.NewGuid().ToString("N"))).FullName;
+    public const string Kept = "Your marks are kept automatically.", Refused = "Could not sync. Your marks are still here - Retry.";
     public static readonly Vector3 Near = new Vector3(0, 0, 2);
+    /// <summary>The time each frame of Until takes here.</summary>
+    public static float Step = 1f / 60;
 
     public static int FreePort()
     {
@@ -105,7 +108,7 @@ static class World
     public static void Until(Func<bool> condition, params Game[] others)
     {
         for (int i = 0; i < 500 && !condition(); i++) {
-            Engine.Frame();
+            Engine.Frame(Step);
             foreach (Game other in others) other.Call(nameof(Frame), 1f / 60);
             Thread.Sleep(2);
         }
@@ -121,6 +124,9 @@ static class World
 
     public static ZDO Record(GameObject gameObject) => gameObject.GetComponent<ZNetView>().GetZDO();
     public static byte[] Pixels(ZDO record) { Assert.True(BoardData.TryDecode(record.GetString(BoardSchema.DataKey), out byte[] pixels)); return pixels; }
+    public static int At(ZDO record, int x, int y) => BoardData.Pixel(Pixels(record), x, y);
+    public static Color32[] Drawn(GameObject board) => ((Texture2D)board.GetComponentsInChildren<MeshRenderer>().Single(r => r.name == "Drawing").sharedMaterial.mainTexture).GetPixels32();
+    public static string[] Files(string folder) => Directory.GetFiles(Path.Combine(Folder, "BepInEx", "config", "ValheimChalkboard", folder));
     public static DrawingBoard Board() => UnityEngine.Object.FindObjectsOfType<DrawingBoard>().FirstOrDefault();
     public static DrawingEditor Editor() => UnityEngine.Object.FindObjectsOfType<DrawingEditor>().FirstOrDefault();
     public static string Status() => (string)AccessTools.Field(typeof(DrawingEditor), "status").GetValue(Editor());

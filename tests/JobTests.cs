@@ -8,13 +8,14 @@ public class JobTests
     const string Draw = "\n[<color=yellow><b>E</b></color>] Draw";
 
     [Fact]
-    public void StartAppliesPatchesAddsPiecesAndCommandAndTicks()
+    public void StartAppliesPatchesAddsPiecesAndAValidateCommandAndTicks()
     {
         if (Game.Isolated()) return;
         Host();
         Assert.Contains(WhiteboardPlugin.Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(ZNet), "Awake")).Owners);
         for (int kind = 1; kind <= 3; kind++) Assert.Equal(BoardSchema.Name(kind), PieceManager.Instance.GetPiece(BoardSchema.LegacyNames[kind - 1]).Piece.m_name);
-        Assert.True(Terminal.commands.ContainsKey("chalkboard_validate"));
+        Terminal.TryRunCommand("chalkboard_validate");
+        Assert.StartsWith("PASS runtime smoke suite", File.ReadAllLines(Files("validation").Single()).Last());
         ZDO record = Record(Place(1, Near));
         record.Set(BoardSchema.DataKey, "tampered");
         Until(() => record.GetString(BoardSchema.DataKey) == BoardSchema.Blank);
@@ -40,10 +41,9 @@ public class JobTests
         GameObject board = Place(2, Near);
         Assert.Equal("Chalkboard (Medium)" + Draw, Hover());
         Assert.Equal(1.5f, board.transform.localScale.x);
-        var texture = (Texture2D)board.GetComponentsInChildren<MeshRenderer>().Single(r => r.name == "Drawing").sharedMaterial.mainTexture;
         BoardNetwork.SubmitPixel(Record(board).m_uid, BoardNetwork.NextRequest(), 3, 5);
-        Until(() => texture.GetPixels32()[(BoardData.Height - 1) * BoardData.Width + 3].r == DrawingBoard.Palette[5].r);
-        Assert.Equal(DrawingBoard.Palette[0].r, texture.GetPixels32()[3].r);
+        Until(() => Drawn(board)[(BoardData.Height - 1) * BoardData.Width + 3].r == DrawingBoard.Palette[5].r);
+        Assert.Equal(DrawingBoard.Palette[0].r, Drawn(board)[3].r);
         Assert.True(Use());
         Assert.NotNull(Editor());
 
@@ -82,7 +82,7 @@ public class JobTests
         ZDO record = Record(Place(1, Near));
         Use();
         Stroke(10, 10, 40, 10);
-        Assert.All(Enumerable.Range(10, 31), x => Assert.Equal(1, BoardData.Pixel(Pixels(record), x, 10)));
+        Assert.All(Enumerable.Range(10, 31), x => Assert.Equal(1, At(record, x, 10)));
         Click(3);
         Click(10);
         Stroke(60, 40);
@@ -91,7 +91,7 @@ public class JobTests
         Assert.Equal(0, BoardData.Pixel(dab, 57, 40));
         Click(14);
         Engine.Frame();
-        Assert.Equal((0, 1), (BoardData.Pixel(Pixels(record), 60, 40), BoardData.Pixel(Pixels(record), 20, 10)));
+        Assert.Equal((0, 1), (At(record, 60, 40), At(record, 20, 10)));
         Click(15);
         Until(() => record.GetString(BoardSchema.DataKey) == BoardSchema.Blank);
         Escape();
@@ -110,11 +110,10 @@ public class JobTests
         Board().Submit(0, snapshot);
         Assert.Equal(snapshot, Pixels(Record(board)));
         Assert.Equal(snapshot, Board().ReadPixels());
-        var texture = (Texture2D)board.GetComponentsInChildren<MeshRenderer>().Single(r => r.name == "Drawing").sharedMaterial.mainTexture;
-        Assert.Equal(DrawingBoard.Palette[6].g, texture.GetPixels32()[(BoardData.Height - 5) * BoardData.Width + 4].g);
-        Assert.Equal("Your marks are kept automatically.", Status());
+        Assert.Equal(DrawingBoard.Palette[6].g, Drawn(board)[(BoardData.Height - 5) * BoardData.Width + 4].g);
+        Assert.Equal(Kept, Status());
         Board().Submit(1, Enumerable.Repeat((byte)0xFF, BoardData.ByteCount).ToArray());
-        Assert.Equal("Could not sync. Your marks are still here - Retry.", Status());
+        Assert.Equal(Refused, Status());
         Assert.Equal(snapshot, Board().ReadPixels());
     }
 
@@ -124,41 +123,29 @@ public class JobTests
         if (Game.Isolated()) return;
         new Game().Call(nameof(Legacy), Folder);
         int port = Host();
-        string[] backups = Directory.GetFiles(Path.Combine(Folder, "BepInEx", "config", "ValheimChalkboard", "migration-backups"));
-        using (var backup = new BinaryReader(File.OpenRead(Assert.Single(backups))))
+        using (var backup = new BinaryReader(File.OpenRead(Assert.Single(Files("migration-backups")))))
             Assert.Equal(("ChalkboardMigrationBackupV2", 3), (backup.ReadString(), backup.ReadInt32()));
         ZDO[] boards = UnityEngine.Object.FindObjectsOfType<DrawingBoard>().Select(b => Record(b.gameObject)).OrderBy(BoardSchema.Kind).ToArray();
         Assert.Equal(3, boards.Length);
         for (int kind = 1; kind <= 3; kind++) {
             Assert.Equal((BoardSchema.SignHash, kind, kind == 3 ? int.MaxValue : 10 * kind), (boards[kind - 1].GetPrefab(), BoardSchema.Kind(boards[kind - 1]), boards[kind - 1].GetInt(BoardSchema.RevisionKey)));
-            Assert.Equal(kind, BoardData.Pixel(Pixels(boards[kind - 1]), kind, kind));
+            Assert.Equal(kind, At(boards[kind - 1], kind, kind));
         }
         Assert.Equal(1u, SaveSystem.GetSaveNumber());
         new System.Net.Sockets.TcpClient("127.0.0.1", port).Close();
         BoardNetwork.SubmitPixel(boards[2].m_uid, BoardNetwork.NextRequest(), 0, 1);
-        Assert.Equal((int.MaxValue, 0), (boards[2].GetInt(BoardSchema.RevisionKey), (int)BoardData.Pixel(Pixels(boards[2]), 0, 0)));
-    }
-
-    [Fact]
-    public void ValidateCommandWritesAReportOnAHostWorld()
-    {
-        if (Game.Isolated()) return;
-        Host();
-        Terminal.TryRunCommand("chalkboard_validate");
-        string report = Directory.GetFiles(Path.Combine(Folder, "BepInEx", "config", "ValheimChalkboard", "validation")).Single();
-        Assert.StartsWith("PASS runtime smoke suite", File.ReadAllLines(report).Last());
+        Assert.Equal((int.MaxValue, 0), (boards[2].GetInt(BoardSchema.RevisionKey), At(boards[2], 0, 0)));
     }
 
     [Fact]
     public void HeadlessValidationSeedsAWorldAndVerifiesItAfterARestart()
     {
-        string validation = Path.Combine(Folder, "BepInEx", "config", "ValheimChalkboard", "validation");
         string[] runs = { "-chalkboard-world-seed", "-chalkboard-world-verify" };
         for (int run = 0; run < runs.Length; run++) {
             using Process launcher = Process.Start(new ProcessStartInfo("dotnet", $"example.dll -world {Path.Combine(Folder, "world.db")} -port {FreePort()} -nographics -chalkboard-validate {runs[run]}") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true });
             string[] report = null;
             for (var clock = Stopwatch.StartNew(); report == null && clock.Elapsed.TotalSeconds < 60; System.Threading.Thread.Sleep(100))
-                report = Directory.Exists(validation) ? Directory.GetFiles(validation).OrderBy(f => f).Skip(run).Select(File.ReadAllLines).FirstOrDefault(lines => lines.Any(line => line.StartsWith("PASS runtime") || line.StartsWith("FAIL"))) : null;
+                report = Directory.Exists(Path.Combine(Folder, "BepInEx")) ? Files("validation").OrderBy(f => f).Skip(run).Select(File.ReadAllLines).FirstOrDefault(lines => lines.Any(line => line.StartsWith("PASS runtime") || line.StartsWith("FAIL"))) : null;
             launcher.StandardInput.Close();
             launcher.WaitForExit();
             Assert.StartsWith("PASS runtime smoke suite", report.Last());

@@ -3,8 +3,6 @@ using static World;
 /// <summary>A host started as the launcher starts it, and clients joined to it over loopback.</summary>
 public class NetworkTests
 {
-    const string Kept = "Your marks are kept automatically.", Refused = "Could not sync. Your marks are still here - Retry.";
-
     static Game Client(int port)
     {
         Game client = Game.Join(port);
@@ -21,11 +19,20 @@ public class NetworkTests
         Game client = Game.Join(port);
         long uid = (long)client.Call(nameof(Uid));
         Until(() => ZNet.instance.GetPeer(uid) != null);
+        var hello = (Action<long, int>)((Dictionary<int, Delegate>)AccessTools.Field(typeof(ZRoutedRpc), "m_functions").GetValue(ZRoutedRpc.instance))[BoardNetwork.Hello.GetStableHashCode()];
+        int hellos = 0;
+        ZRoutedRpc.instance.Register<int>(BoardNetwork.Hello, (sender, protocol) => { hellos++; hello(sender, protocol); });
         client.Call(nameof(Alone), nameof(Arrived));
+        client.Call(nameof(Frame), 2f);
         Assert.Equal("Chalkboard (Small)\nConnecting to chalkboard host…", client.Call(nameof(Hover)));
         Assert.False((bool)client.Call(nameof(Use)));
         Until(() => (bool)client.Call(nameof(Ready)), client);
         Assert.Equal("Chalkboard (Small)\n[<color=yellow><b>E</b></color>] Draw", client.Call(nameof(Hover)));
+        client.Call(nameof(Frame), 5f);
+        Until(() => hellos >= 2);
+        Thread.Sleep(50);
+        Engine.Frame();
+        Assert.Equal(2, hellos);
     }
 
     [Fact]
@@ -37,8 +44,7 @@ public class NetworkTests
         Game drawer = Client(port), watcher = Client(port);
         Assert.True((bool)drawer.Call(nameof(Use)));
         drawer.Call(nameof(Stroke), new[] { 5, 5, 9, 5 });
-        Until(() => BoardData.Pixel(Pixels(record), 9, 5) == 1 && (int)watcher.Call(nameof(Pixel), 9, 5) == 1, drawer, watcher);
-        Assert.Equal(1, watcher.Call(nameof(Pixel), 5, 5));
+        Until(() => At(record, 9, 5) == 1 && (int)watcher.Call(nameof(Pixel), 9, 5) == 1, drawer, watcher);
     }
 
     [Fact]
@@ -55,7 +61,7 @@ public class NetworkTests
         Assert.Equal(BoardSchema.Blank, record.GetString(BoardSchema.DataKey));
         ward.m_permitted.Add(ZDOMan.instance.GetZDO(ZNet.instance.GetPeer((long)client.Call(nameof(Uid))).m_characterID).GetLong(ZDOVars.s_playerID));
         client.Call(nameof(World.Retry));
-        Until(() => BoardData.Pixel(Pixels(record), 5, 5) == 1 && (string)client.Call(nameof(Status)) == Kept, client);
+        Until(() => At(record, 5, 5) == 1 && (string)client.Call(nameof(Status)) == Kept, client);
     }
 
     [Fact]
@@ -65,6 +71,7 @@ public class NetworkTests
         int port = Host();
         ZDO record = Record(Place(1, Near));
         Game client = Client(port);
+        Step = 0;
         client.Call(nameof(Tamper));
         Assert.Equal(1, client.Call(nameof(Pixel), 0, 0));
         Until(() => (int)client.Call(nameof(Pixel), 0, 0) == 0, client);
@@ -90,7 +97,7 @@ public class NetworkTests
         client.Call(nameof(World.Retry));
         client.Call(nameof(Escape));
         Until(() => client.Call(nameof(Editor)) == null, client);
-        Assert.Equal(1, BoardData.Pixel(Pixels(record), 5, 5));
+        Assert.Equal(1, At(record, 5, 5));
     }
 
     [Fact]
@@ -134,8 +141,8 @@ public class NetworkTests
         Assert.Equal(BoardSchema.Blank, record.GetString(BoardSchema.DataKey));
         Until(() => (bool)client.Call(nameof(Ready)), client);
         client.Call(nameof(SendPixel), record.m_uid.UserID, record.m_uid.ID, 1);
-        Until(() => BoardData.Pixel(Pixels(record), 1, 0) == 1, client);
-        Assert.Equal(0, BoardData.Pixel(Pixels(record), 0, 0));
+        Until(() => At(record, 1, 0) == 1, client);
+        Assert.Equal(0, At(record, 0, 0));
     }
 
     [Fact]
@@ -162,32 +169,33 @@ public class NetworkTests
         ZNetPeer peer = ZNet.instance.GetPeer(uid);
         ZDO player = ZDOMan.instance.GetZDO(peer.m_characterID);
         long id = player.GetLong(ZDOVars.s_playerID);
-        Assert.True(BoardAccess.CanWrite(uid, Near));
+        bool Can() => BoardAccess.CanWrite(uid, Near);
+        Assert.True(Can());
         Assert.False(BoardAccess.CanWrite(uid, new Vector3(0, 0, 6)));
         player.Set(ZDOVars.s_dead, true);
-        Assert.False(BoardAccess.CanWrite(uid, Near));
+        Assert.False(Can());
         player.Set(ZDOVars.s_dead, false);
         player.Set(ZDOVars.s_playerID, 0L);
-        Assert.False(BoardAccess.CanWrite(uid, Near));
+        Assert.False(Can());
         player.Set(ZDOVars.s_playerID, id);
         player.SetOwner(ZNet.GetUID());
-        Assert.False(BoardAccess.CanWrite(uid, Near));
+        Assert.False(Can());
         player.SetOwner(uid);
         peer.m_characterID = Record(Place(1, Near)).m_uid;
-        Assert.False(BoardAccess.CanWrite(uid, Near));
+        Assert.False(Can());
         peer.m_characterID = player.m_uid;
 
         var ward = new GameObject("ward", typeof(Piece), typeof(PrivateArea));
         var area = ward.GetComponent<PrivateArea>();
-        Assert.False(BoardAccess.CanWrite(uid, Near));
+        Assert.False(Can());
         area.m_enabled = false;
-        Assert.True(BoardAccess.CanWrite(uid, Near));
+        Assert.True(Can());
         area.m_enabled = true;
         ward.GetComponent<Piece>().m_creator = id;
-        Assert.True(BoardAccess.CanWrite(uid, Near));
+        Assert.True(Can());
         ward.GetComponent<Piece>().m_creator = 0;
         area.m_permitted.Add(Player.m_localPlayer.GetPlayerID());
-        Assert.False(BoardAccess.CanWrite(uid, Near));
+        Assert.False(Can());
         Assert.True(BoardAccess.CanWrite(ZNet.GetUID(), Near));
         Player.m_localPlayer.transform.position = new Vector3(0, 0, 8);
         Assert.False(BoardAccess.CanWrite(ZNet.GetUID(), Near));

@@ -234,6 +234,6 @@ public class RuleTests
         World.Click(14);
         World.Click(14);
         Engine.Frame();
-        Assert.Equal((0, 1), (BoardData.Pixel(World.Pixels(record), 60, 0), BoardData.Pixel(World.Pixels(record), 58, 0)));
+        Assert.Equal((0, 1), (World.At(record, 60, 0), World.At(record, 58, 0)));
     }
 }
