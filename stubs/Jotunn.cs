@@ -26,13 +26,11 @@ namespace Jotunn.Entities
     {
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
-        public string PieceTable { get; }
         public CustomPiece(string name, string baseName, PieceConfig config)
         {
             PiecePrefab = PrefabManager.Instance.CreateClonedPrefab(name, baseName);
             Piece = PiecePrefab.GetComponent<Piece>();
             Piece.m_name = config.Name;
-            PieceTable = config.PieceTable;
         }
     }
 
@@ -82,8 +80,8 @@ namespace Jotunn.Managers
     {
         public static GUIManager Instance { get; } = new GUIManager();
         public readonly Font NorseBold = new Font { name = "Norsebold" }, AveriaSerif = new Font { name = "AveriaSerifLibre-Regular" }, AveriaSerifBold = new Font { name = "AveriaSerifLibre-Bold" };
-        public static bool InputBlocked { get; private set; }
-        public static void BlockInput(bool block) => InputBlocked = block;
+        /// <summary>The stand-in game has no player controls to block.</summary>
+        public static void BlockInput(bool block) { }
         public static bool IsHeadless() => Environment.GetCommandLineArgs().Contains("-nographics");
 
         static GameObject Create(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height, params Type[] types)

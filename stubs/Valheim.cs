@@ -302,6 +302,7 @@ public class ZNet : MonoBehaviour
     {
         peer.m_uid = info.ReadLong();
         m_peers.Add(peer);
+        Debug.Log(IsServer() ? "Peer " + peer.m_uid + " joined" : "Joined the host as " + GetUID());
         if (IsServer()) { peer.Send(PeerInfo()); return; }
         m_serverPeer = peer;
         SpawnPlayer();
