@@ -75,7 +75,7 @@ public class JobTests
     }
 
     [Fact]
-    public void DrawStrokesChalksUndoWipeAndEscape()
+    public void DrawStrokesChalksEraserUndoWipeAndEscape()
     {
         if (Game.Isolated()) return;
         Host();
@@ -89,6 +89,11 @@ public class JobTests
         byte[] dab = Pixels(record);
         Assert.All(Enumerable.Range(0, 25), i => Assert.Equal(4, BoardData.Pixel(dab, 58 + i % 5, 38 + i / 5)));
         Assert.Equal(0, BoardData.Pixel(dab, 57, 40));
+        Click(7);
+        Click(8);
+        Stroke(60, 40);
+        Assert.Equal((0, 4), (At(record, 60, 40), At(record, 59, 40)));
+        Click(14);
         Click(14);
         Engine.Frame();
         Assert.Equal((0, 1), (At(record, 60, 40), At(record, 20, 10)));
