@@ -153,7 +153,7 @@ public class ZDOMan
     {
         if (!m_objectsByID.Remove(zdo.m_uid)) return;
         var message = new ZPackage(); message.Write(ZNet.Destroyed); message.Write(zdo.m_uid);
-        ZNet.instance.SendToPeers(message, null);
+        ZNet.instance.SendToPeers(message);
         zdo.Reset();
     }
     /// <summary>Sends the record again to every peer.</summary>
@@ -317,7 +317,7 @@ public class ZNet : MonoBehaviour
         m_serverPeer?.Send(message);
     }
 
-    internal void SendToPeers(ZPackage message, ZNetPeer except) { foreach (ZNetPeer peer in m_peers) if (peer != except) peer.Send(message); }
+    internal void SendToPeers(ZPackage message) { foreach (ZNetPeer peer in m_peers) peer.Send(message); }
 
     void Update()
     {
