@@ -79,7 +79,6 @@ internal static class RuntimeWorldTests
         }
         check(Drawn(record), "seeded board carries the pattern");
         MigrationPersistence.Save();
-        check(true, "world committed with the seeded board");
     }
 
     public static void Verify(Action<bool, string> check)

@@ -154,7 +154,7 @@ public class JobTests
             launcher.StandardInput.Close();
             launcher.WaitForExit();
             Assert.StartsWith("PASS runtime smoke suite", report.Last());
-            Assert.Contains(report, line => line.Contains(run == 0 ? "world committed" : "came through the restart"));
+            Assert.Contains(report, line => line.Contains(run == 0 ? "seeded board carries the pattern" : "came through the restart"));
         }
     }
 }
