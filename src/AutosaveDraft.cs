@@ -44,6 +44,10 @@ namespace ValheimWhiteboard
         public bool BeginSubmit(byte[] latest, int revision, float now)
         {
             if (Pending || !Dirty) return false;
+            // Local edits are laid over the host's latest copy, so strokes other players made
+            // since the last sync survive.
+            Pixels = BoardData.MergeDraft(latest, Baseline, Pixels);
+            Baseline = (byte[])latest.Clone();
             Revision = revision;
             submitted = (byte[])Pixels.Clone();
             // Remembered so Acknowledge can tell whether Changed ran after this snapshot was

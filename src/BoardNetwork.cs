@@ -164,8 +164,9 @@ namespace ValheimWhiteboard
             Track(record);
             HostState state = canonical[id];
             byte[] submitted;
-            // Revisions stop at int.MaxValue so the increment never overflows.
-            bool accepted = state.Revision < int.MaxValue && BoardData.TryDecode(encoded, out submitted) && BoardAccess.CanWrite(sender, record.GetPosition());
+            // A save based on an older revision is refused. Revisions stop at int.MaxValue so the
+            // increment never overflows.
+            bool accepted = expectedRevision == state.Revision && state.Revision < int.MaxValue && BoardData.TryDecode(encoded, out submitted) && BoardAccess.CanWrite(sender, record.GetPosition());
             if (accepted) {
                 state.Pixels = encoded; state.Revision++;
                 record.SetOwner(ZNet.GetUID());

@@ -104,8 +104,9 @@ public sealed class PixelDraft
         pending.Remove(request);
         if (!accepted)
         {
-            // The rejected edit goes to the back of the queue; Failed blocks Flush until Retry.
-            queued.Enqueue(edit);
+            // The rejected edit goes to the back of the queue unless a newer edit has repainted
+            // its pixel since; Failed blocks Flush until Retry.
+            if (BoardData.Pixel(Pixels, edit.Index % 128, edit.Index / 128) == edit.Color) queued.Enqueue(edit);
             Failed = true;
             Closing = false;
         }

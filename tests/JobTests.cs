@@ -117,6 +117,7 @@ public class JobTests
         Assert.Equal(snapshot, Board().ReadPixels());
         Assert.Equal(DrawingBoard.Palette[6].g, Drawn(board)[(BoardData.Height - 5) * BoardData.Width + 4].g);
         Assert.Equal(Kept, Status());
+        Board().Submit(0, new byte[BoardData.ByteCount]);
         Board().Submit(1, Enumerable.Repeat((byte)0xFF, BoardData.ByteCount).ToArray());
         Assert.Equal(Refused, Status());
         Assert.Equal(snapshot, Board().ReadPixels());

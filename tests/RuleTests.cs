@@ -148,6 +148,7 @@ public class RuleTests
         draft.Acknowledge(99, false);
         Assert.False(draft.Failed);
         draft.Set(4, 0, 4);
+        draft.Set(3, 0, 7);
         draft.Acknowledge(3, false);
         Assert.True(draft.Failed);
         sent.Clear();
@@ -184,18 +185,18 @@ public class RuleTests
         Assert.False(draft.ShouldSubmit(1, false));
         draft.Changed(1);
         draft.Pixels[0] = 0x11;
-        Assert.True(draft.ShouldSubmit(1, false) && draft.BeginSubmit(null, 3, 1));
+        Assert.True(draft.ShouldSubmit(1, false) && draft.BeginSubmit(With(2, 2, 5), 4, 1));
         Assert.False(draft.ShouldSubmit(5, false) || draft.BeginSubmit(null, 3, 5) || draft.Observe(With(1, 1, 1), 9));
         draft.Changed(1.05f);
         draft.Pixels[1] = 0x22;
-        Assert.False(draft.Acknowledge(true, 4, 1.1f));
-        Assert.Equal((4, true, 0x11, 0), (draft.Revision, draft.Dirty, (int)draft.Baseline[0], (int)draft.Baseline[1]));
+        Assert.False(draft.Acknowledge(true, 5, 1.1f));
+        Assert.Equal((5, true, 0x11, 0, 5), (draft.Revision, draft.Dirty, (int)draft.Baseline[0], (int)draft.Baseline[1], (int)BoardData.Pixel(draft.Baseline, 2, 2)));
         Assert.False(draft.ShouldSubmit(1.05f, false));
         Assert.True(draft.ShouldSubmit(1.1f, false));
-        Assert.True(draft.BeginSubmit(null, 4, 1.1f));
-        Assert.False(draft.Acknowledge(true, 5, 1.2f) || draft.Dirty || draft.Observe(With(1, 1, 1), 5));
-        Assert.True(draft.Observe(With(1, 1, 1), 6));
-        Assert.Equal((6, 1), (draft.Revision, (int)BoardData.Pixel(draft.Baseline, 1, 1)));
+        Assert.True(draft.BeginSubmit(draft.Baseline, 5, 1.1f));
+        Assert.False(draft.Acknowledge(true, 6, 1.2f) || draft.Dirty || draft.Observe(With(1, 1, 1), 6));
+        Assert.True(draft.Observe(With(1, 1, 1), 7));
+        Assert.Equal((7, 1), (draft.Revision, (int)BoardData.Pixel(draft.Baseline, 1, 1)));
     }
 
     [Fact]
@@ -208,18 +209,18 @@ public class RuleTests
         Assert.False(draft.RequestClose());
         Assert.True(draft.ShouldSubmit(0.05f, false));
         for (int failure = 1; failure <= 3; failure++) {
-            draft.BeginSubmit(null, 0, failure);
+            draft.BeginSubmit(Blank, 0, failure);
             Assert.False(draft.Acknowledge(false, 0, failure));
             Assert.Equal((failure, false), (draft.Failures, draft.Closing));
         }
         Assert.False(draft.ShouldSubmit(10, false));
         draft.Changed(10);
-        Assert.True(draft.BeginSubmit(null, 0, 10));
+        Assert.True(draft.BeginSubmit(Blank, 0, 10));
         Assert.False(draft.CheckTimeout(20));
         Assert.True(draft.CheckTimeout(20.5f));
         Assert.Equal((3, false), (draft.Failures, draft.ShouldSubmit(30, false)));
         draft.RequestClose();
-        draft.BeginSubmit(null, 0, 30);
+        draft.BeginSubmit(Blank, 0, 30);
         Assert.True(draft.Acknowledge(true, 1, 30));
     }
 
