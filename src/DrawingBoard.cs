@@ -35,12 +35,12 @@ public sealed class DrawingBoard : MonoBehaviour, Hoverable, Interactable {
  /// Taking the larger revision lets an acknowledgement applied locally count before the synced ZDO
  /// catches up.
  /// </summary>
- public int Revision=>view==null||!view.IsValid()?0:Math.Max(replyRevision,view.GetZDO().GetInt("whiteboard_revision_v1",0));
+ public int Revision=>view==null||!view.IsValid()?0:Math.Max(replyRevision,view.GetZDO().GetInt(BoardSchema.RevisionKey,0));
  /// <summary>
  /// The reply snapshot is preferred while it is at least as new as the ZDO. Anything that fails to
  /// decode, including a missing reply, reads as a blank board.
  /// </summary>
- public byte[] ReadPixels(){if(view==null||!view.IsValid())return new byte[ByteCount];var z=view.GetZDO();return TryDecode(replyRevision>=z.GetInt("whiteboard_revision_v1",0)?replyPixels:z.GetString("whiteboard_pixels_v1",""),out var p)?p:new byte[ByteCount];}
+ public byte[] ReadPixels(){if(view==null||!view.IsValid())return new byte[ByteCount];var z=view.GetZDO();return TryDecode(replyRevision>=z.GetInt(BoardSchema.RevisionKey,0)?replyPixels:z.GetString(BoardSchema.DataKey,""),out var p)?p:new byte[ByteCount];}
  /// <summary>
  /// The player must be alive, within 5 units and have ward access. The same check is run every
  /// frame by the open editor.

@@ -34,7 +34,7 @@ public sealed class PixelDraft
     public void Set(int x, int y, byte color)
     {
         // The board is 128 by 72 with 8 colours; out-of-range input is dropped silently.
-        if (x < 0 || y < 0 || x >= 128 || y >= 72 || color >= 8)
+        if (x < 0 || y < 0 || x >= BoardData.Width || y >= BoardData.Height || color >= BoardData.Colors)
         {
             return;
         }
@@ -46,14 +46,14 @@ public sealed class PixelDraft
 
         BoardData.SetPixel(Pixels, x, y, color);
         // Index is row-major, for example x=5, y=2 gives 2*128+5 = 261.
-        queued.Enqueue(new Edit { Index = y * 128 + x, Color = color });
+        queued.Enqueue(new Edit { Index = y * BoardData.Width + x, Color = color });
     }
 
     public void Replace(byte[] image, bool all = false)
     {
-        for (int y = 0; y < 72; ++y)
+        for (int y = 0; y < BoardData.Height; ++y)
         {
-            for (int x = 0; x < 128; ++x)
+            for (int x = 0; x < BoardData.Width; ++x)
             {
                 byte next = BoardData.Pixel(image, x, y);
                 // When all is true, pixels that already match are queued too, so every pixel is
@@ -64,7 +64,7 @@ public sealed class PixelDraft
                 }
                 else
                 {
-                    queued.Enqueue(new Edit { Index = y * 128 + x, Color = next });
+                    queued.Enqueue(new Edit { Index = y * BoardData.Width + x, Color = next });
                 }
             }
         }
@@ -106,7 +106,7 @@ public sealed class PixelDraft
         {
             // The rejected edit goes to the back of the queue unless a newer edit has repainted
             // its pixel since; Failed blocks Flush until Retry.
-            if (BoardData.Pixel(Pixels, edit.Index % 128, edit.Index / 128) == edit.Color) queued.Enqueue(edit);
+            if (BoardData.Pixel(Pixels, edit.Index % BoardData.Width, edit.Index / BoardData.Width) == edit.Color) queued.Enqueue(edit);
             Failed = true;
             Closing = false;
         }
@@ -122,12 +122,12 @@ public sealed class PixelDraft
         overlay.Sort((a, b) => a.Request.CompareTo(b.Request));
         foreach (Edit edit in overlay)
         {
-            BoardData.SetPixel(Pixels, edit.Index % 128, edit.Index / 128, edit.Color);
+            BoardData.SetPixel(Pixels, edit.Index % BoardData.Width, edit.Index / BoardData.Width, edit.Color);
         }
 
         foreach (Edit edit in queued)
         {
-            BoardData.SetPixel(Pixels, edit.Index % 128, edit.Index / 128, edit.Color);
+            BoardData.SetPixel(Pixels, edit.Index % BoardData.Width, edit.Index / BoardData.Width, edit.Color);
         }
     }
 

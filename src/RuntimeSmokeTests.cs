@@ -62,7 +62,7 @@ public static class RuntimeSmokeTests
             {
                 HarmonyLib.Patches info = hook == null ? null : Harmony.GetPatchInfo(hook);
                 // A hook that is missing, unpatched or patched only by another Harmony id fails.
-                check(hook != null && info != null && info.Owners.Contains("evnelia.valheim.whiteboard"), $"Harmony hook installed: {hook?.DeclaringType?.Name}.{hook?.Name}");
+                check(hook != null && info != null && info.Owners.Contains(WhiteboardPlugin.Guid), $"Harmony hook installed: {hook?.DeclaringType?.Name}.{hook?.Name}");
             }
             GameObject vanilla = PrefabManager.Instance.GetPrefab("sign");
             // Compatibility checks share the same check, so a failure there also ends the run.
@@ -83,24 +83,23 @@ public static class RuntimeSmokeTests
 
             ZDO parent = CreateScratchZdo();
             parent.SetPrefab(StringExtensionMethods.GetStableHashCode(BoardSchema.LegacyNames[1]));
-            // 4608 bytes for 128 by 72 = 9216 pixels is half a byte per pixel.
-            byte[] originalPixels = new byte[4608];
+            byte[] originalPixels = new byte[BoardData.ByteCount];
             BoardData.SetPixel(originalPixels, 30, 40, 7);
             string encoded = Convert.ToBase64String(originalPixels);
-            parent.Set("whiteboard_pixels_v1", encoded);
-            parent.Set("whiteboard_revision_v1", 12);
+            parent.Set(BoardSchema.DataKey, encoded);
+            parent.Set(BoardSchema.RevisionKey, 12);
             bool backedUp = false;
             // The backup callback must see the record before conversion, still on its legacy
             // prefab.
             BoardMigration.Convert(new[] { parent }, records => backedUp = records[0].GetPrefab() == StringExtensionMethods.GetStableHashCode(BoardSchema.LegacyNames[1]));
             // Kind 2 matches the LegacyNames[1] prefab set above.
-            check(backedUp && BoardSchema.Kind(parent) == 2 && parent.GetString("whiteboard_pixels_v1", "") == encoded && parent.GetInt("whiteboard_revision_v1", 0) == 12, "migration preserves actual game ZDO metadata");
+            check(backedUp && BoardSchema.Kind(parent) == 2 && parent.GetString(BoardSchema.DataKey, "") == encoded && parent.GetInt(BoardSchema.RevisionKey, 0) == 12, "migration preserves actual game ZDO metadata");
 
             ZPackage package = new ZPackage();
             parent.Serialize(package);
             ZDO restored = CreateScratchZdo();
             restored.Deserialize(new ZPackage(package.GetArray()));
-            check(BoardSchema.Kind(restored) == 2 && restored.GetString("whiteboard_pixels_v1", "") == encoded && restored.GetInt("whiteboard_revision_v1", 0) == 12, "actual game serializer preserves bitmap, marker and revision");
+            check(BoardSchema.Kind(restored) == 2 && restored.GetString(BoardSchema.DataKey, "") == encoded && restored.GetInt(BoardSchema.RevisionKey, 0) == 12, "actual game serializer preserves bitmap, marker and revision");
 
             // A vanilla text edit must not drop the chalkboard fields on a later roundtrip.
             restored.Set(ZDOVars.s_text, "Vanilla label edit");
@@ -108,7 +107,7 @@ public static class RuntimeSmokeTests
             restored.Serialize(updated);
             ZDO updatedRestored = CreateScratchZdo();
             updatedRestored.Deserialize(new ZPackage(updated.GetArray()));
-            check(updatedRestored.GetString(ZDOVars.s_text, "") == "Vanilla label edit" && updatedRestored.GetString("whiteboard_pixels_v1", "") == encoded && BoardSchema.Kind(updatedRestored) == 2, "actual vanilla text update roundtrip retains opaque chalkboard fields");
+            check(updatedRestored.GetString(ZDOVars.s_text, "") == "Vanilla label edit" && updatedRestored.GetString(BoardSchema.DataKey, "") == encoded && BoardSchema.Kind(updatedRestored) == 2, "actual vanilla text update roundtrip retains opaque chalkboard fields");
             // Confirms that no scratch record became visible through ZDOMan.
             check(scratch.All(z => ZDOMan.instance.GetZDO(z.m_uid) == null), "QA records never entered world state");
             // Wire and world tests run only on a headless instance started with
