@@ -6,10 +6,6 @@ using UnityEngine.UI;
 namespace ValheimWhiteboard {
 public sealed class DrawingBoard : MonoBehaviour, Hoverable, Interactable {
  /// <summary>
- /// 4608 is half of 128*72 = 9216, so each byte holds two pixels' palette indices.
- /// </summary>
- public const int Width=128, Height=72, ByteCount=4608;
- /// <summary>
  /// Index 0 is the bare board colour. The eraser draws with it and a wiped board is all index 0, so
  /// chalk buttons start at index 1.
  /// </summary>
@@ -40,7 +36,7 @@ public sealed class DrawingBoard : MonoBehaviour, Hoverable, Interactable {
  /// The reply snapshot is preferred while it is at least as new as the ZDO. Anything that fails to
  /// decode, including a missing reply, reads as a blank board.
  /// </summary>
- public byte[] ReadPixels(){if(view==null||!view.IsValid())return new byte[ByteCount];var z=view.GetZDO();return TryDecode(replyRevision>=z.GetInt(BoardSchema.RevisionKey,0)?replyPixels:z.GetString(BoardSchema.DataKey,""),out var p)?p:new byte[ByteCount];}
+ public byte[] ReadPixels(){if(view==null||!view.IsValid())return new byte[BoardData.ByteCount];var z=view.GetZDO();return BoardData.TryDecode(replyRevision>=z.GetInt(BoardSchema.RevisionKey,0)?replyPixels:z.GetString(BoardSchema.DataKey,""),out var p)?p:new byte[BoardData.ByteCount];}
  /// <summary>
  /// The player must be alive, within 5 units and have ward access. The same check is run every
  /// frame by the open editor.
@@ -54,22 +50,21 @@ public sealed class DrawingBoard : MonoBehaviour, Hoverable, Interactable {
  /// Only the latest submitted request counts. Undecodable snapshots and revisions older than one
  /// already applied are dropped.
  /// </summary>
- public void Acknowledge(int request,bool accepted,int revision,string snapshot){if(request!=awaiting)return;byte[] bytes;if(!TryDecode(snapshot,out bytes)||revision<replyRevision)return;replyRevision=revision;replyPixels=snapshot;Refresh();DrawingEditor.Report(this,accepted,revision);}
+ public void Acknowledge(int request,bool accepted,int revision,string snapshot){if(request!=awaiting)return;byte[] bytes;if(!BoardData.TryDecode(snapshot,out bytes)||revision<replyRevision)return;replyRevision=revision;replyPixels=snapshot;Refresh();DrawingEditor.Report(this,accepted,revision);}
  public void SubmitPixel(PixelDraft.Edit edit){if(!CanEdit()){DrawingEditor.ReportPixel(this,edit.Request,false);return;}BoardNetwork.SubmitPixel(id,edit.Request,edit.Index,edit.Color);}
  public void PixelAcknowledged(int request,bool accepted,int revision,int index,byte color)
  {
   // A pixel reply is applied locally only when it is exactly one revision ahead. Otherwise the
   // local copy waits for the ZDO sync. The index is row-major: 300 gives x=44, y=2.
-  if(accepted && revision==Revision+1) {var next=ReadPixels();BoardData.SetPixel(next,index%Width,index/Width,color);replyRevision=revision;replyPixels=Convert.ToBase64String(next);Refresh();}
+  if(accepted && revision==Revision+1) {var next=ReadPixels();BoardData.SetPixel(next,index%BoardData.Width,index/BoardData.Width,color);replyRevision=revision;replyPixels=Convert.ToBase64String(next);Refresh();}
   DrawingEditor.ReportPixel(this,request,accepted);
  }
- public static bool TryDecode(string data,out byte[] pixels)=>BoardData.TryDecode(data,out pixels);public static byte Pixel(byte[] pixels,int x,int y)=>BoardData.Pixel(pixels,x,y);public static void SetPixel(byte[] pixels,int x,int y,byte color)=>BoardData.SetPixel(pixels,x,y,color);public static byte[] MergeDraft(byte[] saved,byte[] baseline,byte[] draft)=>BoardData.MergeDraft(saved,baseline,draft);
- public static Texture2D NewTexture(){var t=new Texture2D(Width,Height,TextureFormat.RGBA32,false);t.filterMode=FilterMode.Point;t.wrapMode=TextureWrapMode.Clamp;return t;}
+ public static Texture2D NewTexture(){var t=new Texture2D(BoardData.Width,BoardData.Height,TextureFormat.RGBA32,false);t.filterMode=FilterMode.Point;t.wrapMode=TextureWrapMode.Clamp;return t;}
  /// <summary>
  /// Board row 0 is the top, but Texture2D row 0 is the bottom, so rows are flipped. For example,
  /// board y=0 lands in texture row 71.
  /// </summary>
- public static void PaintTexture(Texture2D target,byte[] pixels){var colors=new Color32[Width*Height];for(int y=0;y<Height;y++)for(int x=0;x<Width;x++)colors[(Height-1-y)*Width+x]=Palette[Pixel(pixels,x,y)];target.SetPixels32(colors);target.Apply(false);}
+ public static void PaintTexture(Texture2D target,byte[] pixels){var colors=new Color32[BoardData.Width*BoardData.Height];for(int y=0;y<BoardData.Height;y++)for(int x=0;x<BoardData.Width;x++)colors[(BoardData.Height-1-y)*BoardData.Width+x]=Palette[BoardData.Pixel(pixels,x,y)];target.SetPixels32(colors);target.Apply(false);}
  void OnDestroy(){BoardNetwork.Detach(this,id);DrawingEditor.BoardDestroyed(this);if(texture!=null)Destroy(texture);if(material!=null)Destroy(material);if(drawingMesh!=null)Destroy(drawingMesh);}
 }
 public sealed class DrawingEditor : MonoBehaviour {
@@ -102,7 +97,7 @@ public sealed class DrawingEditor : MonoBehaviour {
   // which Layout relies on when it compares i with color.
   var eraser=ButtonAt("Eraser",tools,160,115,38,38,()=>color=0);var eraserText=eraser.GetComponentInChildren<Text>();if(eraserText!=null)eraserText.fontSize=12;chalkSelection.Insert(0,Selection(eraser));TextAt("STROKE",tools,94,169,174,32,25,true);for(int n=1;n<=6;n++){int selected=n;var button=ButtonAt(n.ToString(),tools,18+(n-1)*30,213,26,36,()=>radius=selected);var text=button.GetComponentInChildren<Text>();if(text!=null)text.fontSize=16;sizeSelection.Add(Selection(button));}
   // Wipe snapshots first so it can be undone like a stroke.
-  ButtonAt("Undo stroke",tools,94,273,174,42,()=>{if(undo.Count>0){draft.Replace(undo.Pop(),false);Changed();}});ButtonAt("Wipe board",tools,94,325,174,42,()=>{Snapshot();draft.Replace(new byte[DrawingBoard.ByteCount],true);Changed();});toolHint=TextAt("Draw with the mouse.\nMarks sync as you draw.",tools,94,392,174,68,18);
+  ButtonAt("Undo stroke",tools,94,273,174,42,()=>{if(undo.Count>0){draft.Replace(undo.Pop(),false);Changed();}});ButtonAt("Wipe board",tools,94,325,174,42,()=>{Snapshot();draft.Replace(new byte[BoardData.ByteCount],true);Changed();});toolHint=TextAt("Draw with the mouse.\nMarks sync as you draw.",tools,94,392,174,68,18);
   var frameObj=Jotunn.Managers.GUIManager.Instance.CreateWoodpanel(panel,new Vector2(0,1),new Vector2(0,1),Vector2.zero,100,100,false);frame=frameObj.GetComponent<RectTransform>();var slateObj=new GameObject("Slate",typeof(RectTransform),typeof(RawImage));slateObj.transform.SetParent(frame,false);slate=slateObj.GetComponent<RectTransform>();Rect(slateObj,Vector2.zero,Vector2.one,Vector2.zero,new Vector2(-22,-22));var image=slateObj.GetComponent<RawImage>();image.texture=preview;image.raycastTarget=true;
   statusText=TextAt(status,panel,0,0,100,38,18);var textRect=statusText.rectTransform;textRect.anchorMin=new Vector2(0,0);textRect.anchorMax=new Vector2(1,0);textRect.anchoredPosition=new Vector2(-75,28);textRect.sizeDelta=new Vector2(-220,38);retry=ButtonAt("Retry",panel,0,0,100,36,()=>{draft.Retry();Flush();},false);var retryRect=retry.GetComponent<RectTransform>();retryRect.anchorMin=retryRect.anchorMax=new Vector2(1,0);retryRect.anchoredPosition=new Vector2(-85,28);retry.gameObject.SetActive(false);Layout();
  }
@@ -131,7 +126,7 @@ public sealed class DrawingEditor : MonoBehaviour {
  /// Screen y grows upward while board rows grow downward, so y is measured from the top edge. Both
  /// axes are clamped so a point on the border still maps inside the board.
  /// </summary>
- Vector2Int Point(){RectTransformUtility.ScreenPointToLocalPointInRectangle(slate,Input.mousePosition,null,out var local);var r=slate.rect;return new Vector2Int(Mathf.Clamp((int)((local.x-r.xMin)/r.width*DrawingBoard.Width),0,DrawingBoard.Width-1),Mathf.Clamp((int)((r.yMax-local.y)/r.height*DrawingBoard.Height),0,DrawingBoard.Height-1));}
+ Vector2Int Point(){RectTransformUtility.ScreenPointToLocalPointInRectangle(slate,Input.mousePosition,null,out var local);var r=slate.rect;return new Vector2Int(Mathf.Clamp((int)((local.x-r.xMin)/r.width*BoardData.Width),0,BoardData.Width-1),Mathf.Clamp((int)((r.yMax-local.y)/r.height*BoardData.Height),0,BoardData.Height-1));}
  void Flush(){if(board!=null)draft.Flush(Time.unscaledTime,BoardNetwork.NextRequest,board.SubmitPixel);}
  /// <summary>
  /// The square spans offsets -(radius-1) to radius-1 and keeps points with x²+y² ≤ radius². Radius

@@ -18,7 +18,7 @@ public class RuleTests
     public void BoardDataDecodesOnlyWholeBase64BoardsOfEightColours()
     {
         string blank = BoardSchema.Blank;
-        Assert.True(DrawingBoard.TryDecode(Convert.ToBase64String(Enumerable.Repeat((byte)0x77, BoardData.ByteCount).ToArray()), out _));
+        Assert.True(BoardData.TryDecode(Convert.ToBase64String(Enumerable.Repeat((byte)0x77, BoardData.ByteCount).ToArray()), out _));
         Assert.False(BoardData.TryDecode(null, out _));
         Assert.False(BoardData.TryDecode(blank.Substring(4), out _));
         Assert.False(BoardData.TryDecode(blank + "AAAA", out _));
@@ -34,9 +34,9 @@ public class RuleTests
     public void PixelsSitLowNibbleFirstAndOutOfRangeSetsChangeNothing()
     {
         byte[] pixels = With(1, 0, 5);
-        DrawingBoard.SetPixel(pixels, 0, 0, 3);
-        DrawingBoard.SetPixel(pixels, 2, 1, 7);
-        Assert.Equal((0x53, 0x07, 7, 5), (pixels[0], pixels[65], (int)DrawingBoard.Pixel(pixels, 2, 1), (int)BoardData.Pixel(pixels, 1, 0)));
+        BoardData.SetPixel(pixels, 0, 0, 3);
+        BoardData.SetPixel(pixels, 2, 1, 7);
+        Assert.Equal((0x53, 0x07, 7, 5), (pixels[0], pixels[65], (int)BoardData.Pixel(pixels, 2, 1), (int)BoardData.Pixel(pixels, 1, 0)));
         byte[] before = (byte[])pixels.Clone();
         foreach ((int x, int y, byte color) in new[] { (-1, 0, (byte)1), (128, 0, (byte)1), (0, -1, (byte)1), (0, 72, (byte)1), (0, 0, (byte)8) })
             BoardData.SetPixel(pixels, x, y, color);
@@ -48,7 +48,7 @@ public class RuleTests
     {
         byte[] saved = With(1, 1, 2), baseline = With(5, 5, 6), draft = With(3, 3, 4);
         BoardData.SetPixel(saved, 5, 5, 6);
-        byte[] merged = DrawingBoard.MergeDraft(saved, baseline, draft);
+        byte[] merged = BoardData.MergeDraft(saved, baseline, draft);
         Assert.Equal((2, 4, 0), (BoardData.Pixel(merged, 1, 1), BoardData.Pixel(merged, 3, 3), BoardData.Pixel(merged, 5, 5)));
         Assert.Equal(6, BoardData.Pixel(saved, 5, 5));
     }
