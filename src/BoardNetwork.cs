@@ -41,8 +41,7 @@ namespace ValheimWhiteboard
                 Kind = BoardSchema.Kind(record);
                 Revision = Math.Max(0, record.GetInt(BoardSchema.RevisionKey, 0));
                 Pixels = record.GetString(BoardSchema.DataKey, "");
-                byte[] ignored;
-                if (!BoardData.TryDecode(Pixels, out ignored)) Pixels = BoardSchema.Blank;
+                if (!BoardData.TryDecode(Pixels, out _)) Pixels = BoardSchema.Blank;
             }
         }
 
@@ -163,10 +162,9 @@ namespace ValheimWhiteboard
             if (record == null || BoardSchema.Kind(record) == 0) { router.InvokeRoutedRPC(sender, Result, id, request, false, 0, BoardSchema.Blank); return; }
             Track(record);
             HostState state = canonical[id];
-            byte[] submitted;
             // A save based on an older revision is refused. Revisions stop at int.MaxValue so the
             // increment never overflows.
-            bool accepted = expectedRevision == state.Revision && state.Revision < int.MaxValue && BoardData.TryDecode(encoded, out submitted) && BoardAccess.CanWrite(sender, record.GetPosition());
+            bool accepted = expectedRevision == state.Revision && state.Revision < int.MaxValue && BoardData.TryDecode(encoded, out _) && BoardAccess.CanWrite(sender, record.GetPosition());
             if (accepted) {
                 state.Pixels = encoded; state.Revision++;
                 record.SetOwner(ZNet.GetUID());
@@ -197,7 +195,6 @@ namespace ValheimWhiteboard
                 router.InvokeRoutedRPC(sender, PixelResult, id, request, false, 0, "");
                 return;
             }
-            RestoreCanonical(record);
             Track(record);
             HostState state = canonical[id];
             if (state.Revision == int.MaxValue) { router.InvokeRoutedRPC(sender, PixelResult, id, request, false, state.Revision, ""); return; }
@@ -243,9 +240,8 @@ namespace ValheimWhiteboard
         public static void Detach(DrawingBoard board, ZDOID id) { DrawingBoard active; if (boards.TryGetValue(id, out active) && active == board) boards.Remove(id); }
         static void ReceiveResult(long sender, ZDOID id, int request, bool accepted, int revision, string snapshot)
         {
-            byte[] pixels;
             // A reply is ignored unless its snapshot decodes to a valid board.
-            if (ZNet.instance == null || sender != Host || !BoardData.TryDecode(snapshot, out pixels) || revision < 0) return;
+            if (ZNet.instance == null || sender != Host || !BoardData.TryDecode(snapshot, out _) || revision < 0) return;
             DrawingBoard board;
             if (boards.TryGetValue(id, out board) && board != null) board.Acknowledge(request, accepted, revision, snapshot);
         }

@@ -43,9 +43,8 @@ namespace ValheimWhiteboard
             zdo.Set(KindKey, kind);
             // Empty sign text gets a default. Existing text is kept.
             if (string.IsNullOrEmpty(zdo.GetString(ZDOVars.s_text, ""))) zdo.Set(ZDOVars.s_text, "Chalkboard");
-            byte[] ignored;
             // Valid existing pixels are kept, so initializing twice does not wipe a board.
-            if (!BoardData.TryDecode(zdo.GetString(DataKey, ""), out ignored)) zdo.Set(DataKey, Blank);
+            if (!BoardData.TryDecode(zdo.GetString(DataKey, ""), out _)) zdo.Set(DataKey, Blank);
         }
     }
 }

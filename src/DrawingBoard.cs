@@ -50,7 +50,7 @@ public sealed class DrawingBoard : MonoBehaviour, Hoverable, Interactable {
  /// Only the latest submitted request counts. Undecodable snapshots and revisions older than one
  /// already applied are dropped.
  /// </summary>
- public void Acknowledge(int request,bool accepted,int revision,string snapshot){if(request!=awaiting)return;byte[] bytes;if(!BoardData.TryDecode(snapshot,out bytes)||revision<replyRevision)return;replyRevision=revision;replyPixels=snapshot;Refresh();DrawingEditor.Report(this,accepted,revision);}
+ public void Acknowledge(int request,bool accepted,int revision,string snapshot){if(request!=awaiting)return;if(!BoardData.TryDecode(snapshot,out _)||revision<replyRevision)return;replyRevision=revision;replyPixels=snapshot;Refresh();DrawingEditor.Report(this,accepted,revision);}
  public void SubmitPixel(PixelDraft.Edit edit){if(!CanEdit()){DrawingEditor.ReportPixel(this,edit.Request,false);return;}BoardNetwork.SubmitPixel(id,edit.Request,edit.Index,edit.Color);}
  public void PixelAcknowledged(int request,bool accepted,int revision,int index,byte color)
  {

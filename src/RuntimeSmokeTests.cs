@@ -82,7 +82,7 @@ public static class RuntimeSmokeTests
             }
 
             ZDO parent = CreateScratchZdo();
-            parent.SetPrefab(StringExtensionMethods.GetStableHashCode(BoardSchema.LegacyNames[1]));
+            parent.SetPrefab(BoardSchema.LegacyNames[1].GetStableHashCode());
             byte[] originalPixels = new byte[BoardData.ByteCount];
             BoardData.SetPixel(originalPixels, 30, 40, 7);
             string encoded = Convert.ToBase64String(originalPixels);
@@ -91,7 +91,7 @@ public static class RuntimeSmokeTests
             bool backedUp = false;
             // The backup callback must see the record before conversion, still on its legacy
             // prefab.
-            BoardMigration.Convert(new[] { parent }, records => backedUp = records[0].GetPrefab() == StringExtensionMethods.GetStableHashCode(BoardSchema.LegacyNames[1]));
+            BoardMigration.Convert(new[] { parent }, records => backedUp = records[0].GetPrefab() == BoardSchema.LegacyNames[1].GetStableHashCode());
             // Kind 2 matches the LegacyNames[1] prefab set above.
             check(backedUp && BoardSchema.Kind(parent) == 2 && parent.GetString(BoardSchema.DataKey, "") == encoded && parent.GetInt(BoardSchema.RevisionKey, 0) == 12, "migration preserves actual game ZDO metadata");
 
@@ -112,7 +112,7 @@ public static class RuntimeSmokeTests
             check(scratch.All(z => ZDOMan.instance.GetZDO(z.m_uid) == null), "QA records never entered world state");
             // Wire and world tests run only on a headless instance started with
             // -chalkboard-validate; seed and verify each need their own flag.
-            if (Jotunn.Managers.GUIManager.IsHeadless() && Array.IndexOf(Environment.GetCommandLineArgs(), "-chalkboard-validate") >= 0)
+            if (GUIManager.IsHeadless() && Array.IndexOf(Environment.GetCommandLineArgs(), "-chalkboard-validate") >= 0)
             {
                 RuntimeWireTests.Run(check);
                 RuntimeWorldTests.Placement(check);
