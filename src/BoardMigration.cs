@@ -44,13 +44,13 @@ namespace ValheimWhiteboard
         {
             if (Ready || ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
             const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
-            FieldInfo records = typeof(ZDOMan).GetField("m_objectsByID", flags);
+            FieldInfo index = typeof(ZDOMan).GetField("m_objectsByID", flags);
             // Throws instead of skipping, so the callers in BoardPatches keep the server closed
             // rather than run unmigrated.
-            if (records == null) throw new InvalidOperationException("World record index unavailable; migration cannot be verified");
-            var ids = records.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO>;
-            if (ids == null) throw new InvalidOperationException("Unexpected world record index");
-            var loaded = new List<ZDO>(ids.Values);
+            if (index == null) throw new InvalidOperationException("World record index unavailable; migration cannot be verified");
+            var records = index.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO>;
+            if (records == null) throw new InvalidOperationException("Unexpected world record index");
+            var loaded = new List<ZDO>(records.Values);
             int converted = Convert(loaded, MigrationBackup.Write);
             int boards = 0;
             foreach (var record in loaded)

@@ -30,7 +30,7 @@ public static class MigrationBackup
 
             ZPackage package = new ZPackage();
             record.Serialize(package);
-            byte[] zdo = package.GetArray();
+            byte[] serialized = package.GetArray();
             writer.Write(record.m_uid.ToString());
             writer.Write(record.GetOwner());
             Vector3 position = record.GetPosition();
@@ -38,8 +38,8 @@ public static class MigrationBackup
             writer.Write(position.y);
             writer.Write(position.z);
             // The length prefix lets a reader take exactly this record's bytes before the next id.
-            writer.Write(zdo.Length);
-            writer.Write(zdo);
+            writer.Write(serialized.Length);
+            writer.Write(serialized);
         }
 
         writer.Flush();

@@ -26,8 +26,8 @@ internal static class RuntimeCompatibilityTests
         Type listType = typeof(List<>).MakeGenericType(moduleType);
         // Builds the module from the plugin's own attributes.
         object module = AccessTools.Constructor(moduleType, new[] { typeof(BepInPlugin), typeof(NetworkCompatibilityAttribute) }, false).Invoke(new object[] { plugin, network });
-        bool serverRequired(string name) => (bool)AccessTools.Method(moduleType, name).Invoke(module, null);
-        check(serverRequired("IsNeededOnServer") && !serverRequired("IsNeededOnClient"), "actual Jotunn module declares host required and client optional");
+        bool needed(string name) => (bool)AccessTools.Method(moduleType, name).Invoke(module, null);
+        check(needed("IsNeededOnServer") && !needed("IsNeededOnClient"), "actual Jotunn module declares host required and client optional");
 
         MethodInfo compare = AccessTools.Method(jotunn.GetType("Jotunn.Utils.ModCompatibility", true), "CompareVersionData");
         object data(params object[] modules)

@@ -81,22 +81,22 @@ public static class RuntimeSmokeTests
                 check(template.GetComponentsInChildren<Collider>(true).Length == vanilla.GetComponentsInChildren<Collider>(true).Length, $"template solid collider count matches vanilla: {kind}");
             }
 
-            ZDO parent = CreateScratchZdo();
-            parent.SetPrefab(BoardSchema.LegacyNames[1].GetStableHashCode());
+            ZDO legacy = CreateScratchZdo();
+            legacy.SetPrefab(BoardSchema.LegacyNames[1].GetStableHashCode());
             byte[] originalPixels = new byte[BoardData.ByteCount];
             BoardData.SetPixel(originalPixels, 30, 40, 7);
             string encoded = Convert.ToBase64String(originalPixels);
-            parent.Set(BoardSchema.DataKey, encoded);
-            parent.Set(BoardSchema.RevisionKey, 12);
+            legacy.Set(BoardSchema.DataKey, encoded);
+            legacy.Set(BoardSchema.RevisionKey, 12);
             bool backedUp = false;
             // The backup callback must see the record before conversion, still on its legacy
             // prefab.
-            BoardMigration.Convert(new[] { parent }, records => backedUp = records[0].GetPrefab() == BoardSchema.LegacyNames[1].GetStableHashCode());
+            BoardMigration.Convert(new[] { legacy }, records => backedUp = records[0].GetPrefab() == BoardSchema.LegacyNames[1].GetStableHashCode());
             // Kind 2 matches the LegacyNames[1] prefab set above.
-            check(backedUp && BoardSchema.Kind(parent) == 2 && parent.GetString(BoardSchema.DataKey, "") == encoded && parent.GetInt(BoardSchema.RevisionKey, 0) == 12, "migration preserves actual game ZDO metadata");
+            check(backedUp && BoardSchema.Kind(legacy) == 2 && legacy.GetString(BoardSchema.DataKey, "") == encoded && legacy.GetInt(BoardSchema.RevisionKey, 0) == 12, "migration preserves actual game ZDO metadata");
 
             ZPackage package = new ZPackage();
-            parent.Serialize(package);
+            legacy.Serialize(package);
             ZDO restored = CreateScratchZdo();
             restored.Deserialize(new ZPackage(package.GetArray()));
             check(BoardSchema.Kind(restored) == 2 && restored.GetString(BoardSchema.DataKey, "") == encoded && restored.GetInt(BoardSchema.RevisionKey, 0) == 12, "actual game serializer preserves bitmap, marker and revision");
